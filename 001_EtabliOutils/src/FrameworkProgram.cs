@@ -35,6 +35,23 @@ namespace EtabliOutils
                 { "version", Version },
                 { "twain-liste", Twain.Lister },
                 { "twain-numeriser", Twain.Numeriser },
+                { "wia-liste", Wia.Lister },
+                { "wia-boite", Wia.Boite },
+                { "wia-chargeur", Wia.Chargeur },
+                { "wia-reglages", Wia.Reglages },
+                { "boite-images", BoiteImages.Executer },
+                { "courriel", Courriel.Executer },
+                { "empreinte", Empreinte.Executer },
+                { "certificats", Certificats.Lister },
+                { "signer", Certificats.Signer },
+                { "importer", Certificats.Importer },
+                { "annuaire", Annuaire.Executer },
+                { "office-pdf", Office.Pdf },
+                { "office-ancien", Office.Ancien },
+                { "logiciel-pdf", LogicielPdf.Executer },
+                { "imprimantes", Impression.Lister },
+                { "imprimer", Impression.Imprimer },
+                { "boite-impression", Impression.Boite },
             };
 
         /// <summary>
