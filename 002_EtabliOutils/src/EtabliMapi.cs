@@ -87,7 +87,7 @@ namespace EtabliOutils
         {
             // Empty lines are dropped from paths but not from names, so a blank path line shifts
             // the pairing. Example: paths "a\n\nb" with names "x\ny" give a with x and b with y.
-            string[] pathList = path.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] pathList = string.IsNullOrEmpty(path) ? new string[0] : path.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
             string[] nameList = string.IsNullOrEmpty(name) ? new string[0] : name.Split('\n');
 
             //  Create file array
