@@ -31,8 +31,17 @@ namespace EtabliOutils.Tests
 
         internal static Process Demarrer(string[] env, params string[] args)
         {
-            ProcessStartInfo info = new ProcessStartInfo("mono");
-            StringBuilder ligne = new StringBuilder("\"" + Exe + "\"");
+            string[] tout = new string[args.Length + 1];
+            tout[0] = Exe;
+            args.CopyTo(tout, 1);
+            return Outil(env, "mono", tout);
+        }
+
+        /// <summary>Starts any program of this machine (openssl, slapd, lpadmin, xdotool...).</summary>
+        internal static Process Outil(string[] env, string programme, params string[] args)
+        {
+            ProcessStartInfo info = new ProcessStartInfo(programme);
+            StringBuilder ligne = new StringBuilder();
             foreach (string a in args) { ligne.Append(" \"").Append(a.Replace("\"", "\\\"")).Append('"'); }
             info.Arguments = ligne.ToString();
             info.UseShellExecute = false;
@@ -62,6 +71,14 @@ namespace EtabliOutils.Tests
         internal static Resultat Lancer(params string[] args) { return Finir(Demarrer(null, args)); }
 
         internal static Resultat Lancer(string[] env, params string[] args) { return Finir(Demarrer(env, args)); }
+
+        /// <summary>Runs a program of this machine to its end; a failure stops the test.</summary>
+        internal static Resultat Executer(string[] env, string programme, params string[] args)
+        {
+            Resultat r = Finir(Outil(env, programme, args));
+            if (r.Code != 0) { throw new InvalidOperationException(programme + " " + string.Join(" ", args) + ": " + r); }
+            return r;
+        }
 
         internal static string Dossier()
         {
