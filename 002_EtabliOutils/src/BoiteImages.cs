@@ -1,8 +1,8 @@
 /*
  * Shows an open-file dialog parented to a window handle passed as decimal text, then writes the
  * chosen paths as files, or an empty list when the user cancels. The ghost form from
- * Fenetres.AbsorberMasquage is created before the dialog. The caller's handle is wrapped in a
- * NativeWindow only while the dialog runs.
+ * Fenetres.AbsorberMasquage is created before the dialog. The caller's handle is handed to the
+ * dialog as its owner.
  */
 using System;
 using System.Collections.Generic;
@@ -25,29 +25,21 @@ namespace EtabliOutils
                 boite.Filter = filtre;
                 boite.Multiselect = plusieurs;
                 Fenetres.AbsorberMasquage();
-                NativeWindow rattachement = new NativeWindow();
-                // Rattachée à la fenêtre de l'onglet : BaliSigne ne disparaît pas.
-                rattachement.AssignHandle(proprietaire);
-                try
+                // Rattachée à la fenêtre de l'onglet : BaliSigne ne disparaît pas. A plain owner,
+                // since Mono's Control.FromHandle takes any NativeWindow holding a handle for a
+                // control's own window and fails on the cast.
+                Fenetres.Proprietaire rattachement = new Fenetres.Proprietaire(proprietaire);
+                // Written before ShowDialog, which blocks until the user closes the dialog.
+                sortie.Signaler("pret");
+                List<object> chemins = new List<object>();
+                if (boite.ShowDialog(rattachement) == DialogResult.OK)
                 {
-                    // Written before ShowDialog, which blocks until the user closes the dialog.
-                    sortie.Signaler("pret");
-                    List<object> chemins = new List<object>();
-                    if (boite.ShowDialog(rattachement) == DialogResult.OK)
+                    foreach (string chemin in boite.FileNames)
                     {
-                        foreach (string chemin in boite.FileNames)
-                        {
-                            chemins.Add(chemin);
-                        }
+                        chemins.Add(chemin);
                     }
-                    sortie.Ecrire(new JsonObjet().Ajouter("files", chemins));
                 }
-                finally
-                {
-                    // Detaches from the window without destroying it, since the window belongs to
-                    // the caller; this runs even if writing the result throws.
-                    rattachement.ReleaseHandle();
-                }
+                sortie.Ecrire(new JsonObjet().Ajouter("files", chemins));
                 return 0;
             }
             catch (Exception erreur)
