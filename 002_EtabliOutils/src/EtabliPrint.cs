@@ -32,7 +32,8 @@ namespace EtabliOutils {
 
       PrintDocument doc = new PrintDocument();
       doc.DocumentName = name;
-      doc.PrinterSettings.PrinterName = printer;
+      // Mono throws on a name that CUPS does not list, once it is stored; IsValid then decides.
+      try { doc.PrinterSettings.PrinterName = printer; } catch (NullReferenceException) { }
 
       if (!doc.PrinterSettings.IsValid) return 2;
 
@@ -63,11 +64,14 @@ namespace EtabliOutils {
       doc.DocumentName = name;
 
       if (!string.IsNullOrEmpty(preferred)) {
-        doc.PrinterSettings.PrinterName = preferred;
+        try { doc.PrinterSettings.PrinterName = preferred; } catch (NullReferenceException) { }
         // An unknown preferred name is replaced by new default settings, so the dialog opens on
         // the default printer rather than an invalid one.
-        if (!doc.PrinterSettings.IsValid)
+        if (!doc.PrinterSettings.IsValid) {
           doc.PrinterSettings = new PrinterSettings();
+          // Mono keeps the old printer's page settings, where .NET takes the new printer's.
+          doc.DefaultPageSettings = doc.PrinterSettings.DefaultPageSettings;
+        }
       }
 
       PrintDialog dlg = new PrintDialog();
