@@ -226,13 +226,13 @@ namespace EtabliOutils
         /// <summary>Liste les sources TWAIN visibles par Source Manager.</summary>
         public static string List()
         {
-            // The form exists only to provide a window handle for opening the manager, and it is
-            // never shown.
+            // The form exists only to provide a window handle for opening the manager; it is never
+            // shown, and it is disposed on both returns.
             Form form = new Form();
             IntPtr h = form.Handle;
             TwIdentity app = App();
             // If the manager cannot be opened, the method returns an empty string.
-            if (DsmParent(app, IntPtr.Zero, CONTROL, PARENT, OPENDSM, ref h) != 0) { return ""; }
+            if (DsmParent(app, IntPtr.Zero, CONTROL, PARENT, OPENDSM, ref h) != 0) { form.Dispose(); return ""; }
             string noms = "";
             TwIdentity s = new TwIdentity();
             // Enumerates with GETFIRST, then GETNEXT until a nonzero code, and fills a new
@@ -245,6 +245,7 @@ namespace EtabliOutils
                 rc = DsmIdentity(app, IntPtr.Zero, CONTROL, IDENTITY, GETNEXT, s);
             }
             DsmParent(app, IntPtr.Zero, CONTROL, PARENT, CLOSEDSM, ref h);
+            form.Dispose();
             return noms;
         }
 
@@ -257,7 +258,7 @@ namespace EtabliOutils
             form.ShowInTaskbar = false; form.Opacity = 0; form.Show();
             IntPtr h = form.Handle;
             TwIdentity app = App();
-            if (DsmParent(app, IntPtr.Zero, CONTROL, PARENT, OPENDSM, ref h) != 0) { return "NODSM"; }
+            if (DsmParent(app, IntPtr.Zero, CONTROL, PARENT, OPENDSM, ref h) != 0) { form.Close(); return "NODSM"; }
             TwIdentity src = new TwIdentity();
             bool named = false;
             // An empty name skips the search. Otherwise sources are walked until ProductName
@@ -273,14 +274,14 @@ namespace EtabliOutils
                 // The default lookup uses a fresh identity, because src may still hold the last
                 // enumerated source.
                 src = new TwIdentity();
-                // Each early exit closes the manager it opened and returns a status word instead
-                // of throwing.
+                // Each early exit closes the manager it opened and the form, and returns a status
+                // word instead of throwing.
                 if (DsmIdentity(app, IntPtr.Zero, CONTROL, IDENTITY, GETDEFAULT, src) != 0)
-                { DsmParent(app, IntPtr.Zero, CONTROL, PARENT, CLOSEDSM, ref h); return "NODEVICE"; }
+                { DsmParent(app, IntPtr.Zero, CONTROL, PARENT, CLOSEDSM, ref h); form.Close(); return "NODEVICE"; }
             }
             // On success, src identifies the opened source in every later Ds call.
             if (DsmIdentity(app, IntPtr.Zero, CONTROL, IDENTITY, OPENDS, src) != 0)
-            { DsmParent(app, IntPtr.Zero, CONTROL, PARENT, CLOSEDSM, ref h); return "NOOPEN"; }
+            { DsmParent(app, IntPtr.Zero, CONTROL, PARENT, CLOSEDSM, ref h); form.Close(); return "NOOPEN"; }
             // With ShowUI and ModalUI set, the source shows its own dialog, parented to the
             // invisible form.
             TwUserInterface ui = new TwUserInterface(); ui.ShowUI = 1; ui.ModalUI = 1; ui.Parent = h;
@@ -290,17 +291,23 @@ namespace EtabliOutils
             // The filter is installed before the source is enabled, so messages that follow
             // enabling already reach it.
             Application.AddMessageFilter(f);
-            // Run blocks until the filter calls Application.ExitThread. If enabling fails, the
-            // loop is skipped and teardown runs at once with zero pages, which gives CANCEL.
-            if (DsUserInterface(app, src, CONTROL, USERINTERFACE, ENABLEDS, ref ui) == 0)
-            { Application.Run(); }
-            Application.RemoveMessageFilter(f);
-            // Teardown undoes setup in reverse order, and its return codes are ignored so that
-            // every step runs.
-            DsUserInterface(app, src, CONTROL, USERINTERFACE, DISABLEDS, ref ui);
-            DsmIdentity(app, IntPtr.Zero, CONTROL, IDENTITY, CLOSEDS, src);
-            DsmParent(app, IntPtr.Zero, CONTROL, PARENT, CLOSEDSM, ref h);
-            form.Close();
+            try
+            {
+                // Run blocks until the filter calls Application.ExitThread. If enabling fails, the
+                // loop is skipped and teardown runs at once with zero pages, which gives CANCEL.
+                if (DsUserInterface(app, src, CONTROL, USERINTERFACE, ENABLEDS, ref ui) == 0)
+                { Application.Run(); }
+            }
+            finally
+            {
+                Application.RemoveMessageFilter(f);
+                // Teardown undoes setup in reverse order, also when saving a page throws, and its
+                // return codes are ignored so that every step runs.
+                DsUserInterface(app, src, CONTROL, USERINTERFACE, DISABLEDS, ref ui);
+                DsmIdentity(app, IntPtr.Zero, CONTROL, IDENTITY, CLOSEDS, src);
+                DsmParent(app, IntPtr.Zero, CONTROL, PARENT, CLOSEDSM, ref h);
+                form.Close();
+            }
             // The status depends only on the page count: at least one saved page gives OK, and
             // none gives CANCEL, including when the user closes the dialog.
             return f.Pages > 0 ? "OK" : "CANCEL";
@@ -366,10 +373,10 @@ namespace EtabliOutils
                     // Incremented before naming, so files start at page0001.bmp. The "0000" format
                     // pads to four digits (page0012.bmp) and widens beyond 9999.
                     Pages++;
-                    Save(dib, Path.Combine(Dir, "page" + Pages.ToString("0000") + ".bmp"));
-                    // Save only locks and copies the block, so the handle is freed here after
-                    // saving.
-                    GlobalFree(dib);
+                    // Save only locks and copies the block, so the handle is freed here, also when
+                    // saving throws.
+                    try { Save(dib, Path.Combine(Dir, "page" + Pages.ToString("0000") + ".bmp")); }
+                    finally { GlobalFree(dib); }
                     // ENDXFER finishes this image and updates pending.Count; the loop repeats
                     // while the count is nonzero.
                     DsPending(App, Src, CONTROL, PENDING, ENDXFER, ref pending);
