@@ -106,22 +106,28 @@ namespace EtabliOutils
             {
                 authentification |= AuthenticationTypes.Encryption;
             }
-            DirectoryEntry annuaire = new DirectoryEntry(chemin, null, null, authentification);
-            DirectorySearcher recherche = new DirectorySearcher(annuaire, filtre);
-            // At most 50 entries and 20 seconds on the client side; a broad filter is cut off
-            // rather than paged.
-            recherche.SizeLimit = 50;
-            recherche.ClientTimeout = TimeSpan.FromSeconds(20);
-            foreach (string propriete in PROPRIETES)
+            using (DirectoryEntry annuaire = new DirectoryEntry(chemin, null, null, authentification))
+            using (DirectorySearcher recherche = new DirectorySearcher(annuaire, filtre))
             {
-                recherche.PropertiesToLoad.Add(propriete);
+                // At most 50 entries and 20 seconds on the client side; a broad filter is cut off
+                // rather than paged.
+                recherche.SizeLimit = 50;
+                recherche.ClientTimeout = TimeSpan.FromSeconds(20);
+                foreach (string propriete in PROPRIETES)
+                {
+                    recherche.PropertiesToLoad.Add(propriete);
+                }
+                List<SearchResult> resultats = new List<SearchResult>();
+                // Each result keeps its own properties once the collection is disposed.
+                using (SearchResultCollection trouves = recherche.FindAll())
+                {
+                    foreach (SearchResult resultat in trouves)
+                    {
+                        resultats.Add(resultat);
+                    }
+                }
+                return resultats;
             }
-            List<SearchResult> resultats = new List<SearchResult>();
-            foreach (SearchResult resultat in recherche.FindAll())
-            {
-                resultats.Add(resultat);
-            }
-            return resultats;
         }
 
         // Première valeur d'un attribut, sous forme de texte. Absent : null, pour

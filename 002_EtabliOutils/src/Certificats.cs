@@ -234,8 +234,8 @@ namespace EtabliOutils
                     Parent(cleCng.Key, fenetre);
                 }
                 // The hash bytes are signed as they arrive; no hash algorithm is named on this
-                // path.
-                return "EC " + Convert.ToBase64String(cleEc.SignHash(empreinte));
+                // path. Each request gets its own key object, disposed once it has signed.
+                using (cleEc) { return "EC " + Convert.ToBase64String(cleEc.SignHash(empreinte)); }
             }
             RSACng cng = cleRsa as RSACng;
             if (cng != null && fenetre != IntPtr.Zero)
@@ -244,8 +244,11 @@ namespace EtabliOutils
             }
             // SHA-256 is named for the PKCS#1 padding, so the incoming bytes are expected to be a
             // 32-byte SHA-256 digest.
-            return "OK " + Convert.ToBase64String(
-                cleRsa.SignHash(empreinte, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+            using (cleRsa)
+            {
+                return "OK " + Convert.ToBase64String(
+                    cleRsa.SignHash(empreinte, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+            }
         }
 
         /// <summary>
