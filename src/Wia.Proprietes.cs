@@ -1,5 +1,5 @@
 // ═══════════════════════════════════════════════════════════════════════════════
-// Wia.cs — Moteur WIA 2.0 : liaison tardive COM (IDispatch) sur la collection
+// Wia.Proprietes.cs — Moteur WIA 2.0 : liaison tardive COM (IDispatch) sur la collection
 // Properties d'un élément.
 // ═══════════════════════════════════════════════════════════════════════════════
 
