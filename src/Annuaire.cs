@@ -96,7 +96,7 @@ namespace EtabliOutils
                     .Ajouter("certs", certificats));
             }
             sortie.Ecrire(enregistrements);
-            return 0;
+            return Programme.Reussi;
         }
 
         static List<SearchResult> Chercher(string chemin, string filtre, bool ssl,

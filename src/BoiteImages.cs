@@ -40,7 +40,7 @@ namespace EtabliOutils
                     }
                 }
                 sortie.Ecrire(new JsonObjet().Ajouter("files", chemins));
-                return 0;
+                return Programme.Reussi;
             }
             catch (Exception erreur)
             {

@@ -66,7 +66,7 @@ namespace EtabliOutils
                 magasin.Close();
             }
             sortie.Ecrire(resultats);
-            return 0;
+            return Programme.Reussi;
         }
 
         /// <summary>
@@ -166,7 +166,7 @@ namespace EtabliOutils
                 sortieBrute.Flush();
                 demande = entree.ReadLine();
             }
-            return 0;
+            return Programme.Reussi;
         }
 
         static string Signer(string demande)
@@ -297,7 +297,7 @@ namespace EtabliOutils
                     magasin.Close();
                 }
                 sortie.Ecrire(new JsonObjet().Ajouter("thumbprint", certificat.Thumbprint));
-                return 0;
+                return Programme.Reussi;
             }
             catch (Exception erreur)
             {

@@ -18,7 +18,7 @@ namespace EtabliOutils
                 Programme.Variable("ETABLI_MAIL_BODY"),
                 Programme.Variable("ETABLI_MAIL_TO"));
             sortie.Ecrire(new JsonObjet().Ajouter("mapi", resultat));
-            return 0;
+            return Programme.Reussi;
         }
     }
 }

@@ -54,7 +54,7 @@ namespace EtabliOutils
                 .Ajouter("uuid", identifiant)
                 .Ajouter("guid", machine)
                 .Ajouter("error", erreur));
-            return erreur.Length > 0 ? 1 : 0;
+            return erreur.Length > 0 ? Programme.Echec : Programme.Reussi;
         }
 
         static string Propriete(string classe, string propriete)

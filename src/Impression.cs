@@ -53,7 +53,7 @@ namespace EtabliOutils
                         .Ajouter("sources", sources));
                 }
                 sortie.Ecrire(imprimantes);
-                return 0;
+                return Programme.Reussi;
             }
             catch (Exception erreur)
             {
@@ -80,7 +80,7 @@ namespace EtabliOutils
                 // Any non-zero result from Print is reported as invalid, yet the exit code stays
                 // 0.
                 sortie.Ecrire(new JsonObjet().Ajouter("status", resultat == 0 ? "ok" : "invalid"));
-                return 0;
+                return Programme.Reussi;
             }
             catch (Exception erreur)
             {
@@ -109,7 +109,7 @@ namespace EtabliOutils
                 // printer".
                 int fin = message.IndexOfAny(new char[] { '\r', '\n' });
                 sortie.Ecrire(new JsonObjet().Ajouter("error", fin < 0 ? message : message.Substring(0, fin)));
-                return 1;
+                return Programme.Echec;
             }
             // "OK:P1" gives printer P1. Exactly "CANCEL" gives cancel; any other reply gives
             // invalid.
@@ -123,7 +123,7 @@ namespace EtabliOutils
             {
                 sortie.Ecrire(new JsonObjet().Ajouter("status", resultat == "CANCEL" ? "cancel" : "invalid"));
             }
-            return 0;
+            return Programme.Reussi;
         }
     }
 }

@@ -50,7 +50,7 @@ namespace EtabliOutils {
             // isDefault stays false when no exe was given, and the exit code is 0 whatever was
             // found.
             sortie.Ecrire(new JsonObjet().Ajouter("found", trouve && chemin.Length > 0).Ajouter("isDefault", defaut).Ajouter("scope", portee));
-            return 0;
+            return Programme.Reussi;
         }
 
         // L'application s'est-elle enregistree dans RegisteredApplications ? Lecture seule du

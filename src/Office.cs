@@ -50,7 +50,7 @@ namespace EtabliOutils
                     donnees.Ajouter("slides", PowerPoint(entree, pdf, commentaires));
                 }
                 sortie.Ecrire(donnees);
-                return 0;
+                return Programme.Reussi;
             }
             catch (Exception erreur)
             {
@@ -90,7 +90,7 @@ namespace EtabliOutils
                         application.Quit();
                     }
                     sortie.Ecrire(new JsonObjet());
-                    return 0;
+                    return Programme.Reussi;
                 }
                 dynamic excel = Com("Excel.Application");
                 excel.Visible = false;
@@ -107,7 +107,7 @@ namespace EtabliOutils
                     excel.Quit();
                 }
                 sortie.Ecrire(new JsonObjet());
-                return 0;
+                return Programme.Reussi;
             }
             catch (Exception erreur)
             {

@@ -39,7 +39,7 @@ namespace EtabliOutils
         private static int Etat(Sortie sortie, string etat)
         {
             sortie.Ecrire(new JsonObjet().Ajouter("status", etat));
-            return 0;
+            return Programme.Reussi;
         }
 
         // Vrai si l'exception ou l'une de ses exceptions internes porte le HRESULT donne.

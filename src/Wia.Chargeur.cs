@@ -21,7 +21,7 @@ namespace EtabliOutils
                 dynamic source = null;
                 foreach (dynamic info in manager.DeviceInfos)
                 {
-                    if (Entier(info.Type) == 1)
+                    if (Entier(info.Type) == SCANNER)
                     {
                         source = info;
                         break;
@@ -56,7 +56,7 @@ namespace EtabliOutils
                     resultat.SaveFile(Path.Combine(dossier, "page" + page.ToString("D3", CultureInfo.InvariantCulture) + ".jpg"));
                 }
                 sortie.Ecrire(new JsonObjet().Ajouter("status", "ok").Ajouter("pages", page));
-                return 0;
+                return Programme.Reussi;
             }
             catch (Exception exception) { return Programme.Echouer(sortie, exception); }
         }

@@ -27,7 +27,7 @@ namespace EtabliOutils
                 return;
             }
             // Subtype 1 is the range case, as in Ajuster; other subtypes keep their current value.
-            if (Entier(p.SubType) == 1)
+            if (Entier(p.SubType) == PLAGE)
             {
                 try
                 {
@@ -54,7 +54,7 @@ namespace EtabliOutils
         // Pure — testable hors COM : ajustement sous-type/plage/pas/liste.
         internal static object Ajuster(int sousType, double min, double max, double pas, object[] liste, double v)
         {
-            if (sousType == 1)
+            if (sousType == PLAGE)
             {
                 // A step of zero or less becomes 1 so the division below is defined.
                 if (pas <= 0) pas = 1.0;
@@ -63,7 +63,7 @@ namespace EtabliOutils
                 double a = min + Math.Round((v - min) / pas) * pas;
                 return Convert.ToInt32(Math.Max(min, Math.Min(max, a)));
             }
-            if (sousType == 2)
+            if (sousType == LISTE)
             {
                 object pick = null;
                 // Ties keep the earlier entry, since the comparison is strict.

@@ -32,7 +32,7 @@ namespace EtabliOutils {
 				dynamic gestionnaire = Com("WIA.DeviceManager");
 				dynamic scanner = null;
 				foreach (dynamic d in gestionnaire.DeviceInfos) {
-					if (Entier(d.Type) == 1) {
+					if (Entier(d.Type) == SCANNER) {
 						if (nom.Length == 0 || Egal(d.Properties["Name"].Value, nom)) {
 							scanner = d;
 							break;
@@ -136,7 +136,7 @@ namespace EtabliOutils {
 					.Ajouter("status", "ok")
 					.Ajouter("pages", pages)
 					.Ajouter("simplex", simplex));
-				return 0;
+				return Programme.Reussi;
 			} catch (Exception erreur) { return Programme.Echouer(sortie, erreur); }
 		}
 	}

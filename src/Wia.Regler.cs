@@ -42,13 +42,13 @@ namespace EtabliOutils
           int t = (int)Entier(p.SubType);
           double min = 0.0, max = 0.0, step = 0.0;
           object[] vals = new object[0];
-          if (t == 1)
+          if (t == PLAGE)
           {
             min = (double)Reel(p.SubTypeMin);
             max = (double)Reel(p.SubTypeMax);
             step = (double)Reel(p.SubTypeStep);
           }
-          else if (t == 2)
+          else if (t == LISTE)
           {
             List<Object> _vals = new List<Object>();
             foreach (object val in p.SubTypeValues)

@@ -15,7 +15,7 @@ namespace EtabliOutils {
         {
             dynamic propriete = Wia.Trouver(proprietes, id);
             // Zero percent, a missing property or SubType other than 1 leaves it unchanged.
-            if (propriete == null || Wia.Entier(propriete.SubType) != 1 || pourcentage == 0) return;
+            if (propriete == null || Wia.Entier(propriete.SubType) != PLAGE || pourcentage == 0) return;
             double sous_type = Wia.Reel(propriete.SubTypeDefault);
             // Default 50, max 100, +20 gives 60; min 0, -20 gives 40.
             double valeur = (pourcentage > 0

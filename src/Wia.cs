@@ -38,7 +38,7 @@ namespace EtabliOutils
                     }
                 }
                 sortie.Ecrire(lignes);
-                return 0;
+                return Programme.Reussi;
             }
             catch (Exception erreur)
             {
