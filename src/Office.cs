@@ -199,7 +199,7 @@ namespace EtabliOutils
                     string title = "";
                     try
                     {
-                        if ((int)Convert.ToInt32(diapositive.Shapes.HasTitle, CultureInfo.InvariantCulture) != 0)
+                        if (Convert.ToInt32(diapositive.Shapes.HasTitle, CultureInfo.InvariantCulture) != 0)
                         {
                             title = Convert.ToString(diapositive.Shapes.Title.TextFrame.TextRange.Text, CultureInfo.InvariantCulture);
                         }
@@ -253,7 +253,7 @@ namespace EtabliOutils
         {
             // A bool is negated directly, and anything else is converted to an integer and
             // compared with -1. For example, true gives false, -1 gives false, and 0 gives true.
-            return valeur is bool ? !(bool)valeur : !((int)Convert.ToInt32(valeur, CultureInfo.InvariantCulture) == -1);
+            return valeur is bool ? !(bool)valeur : !(Convert.ToInt32(valeur, CultureInfo.InvariantCulture) == -1);
         }
 
         private static object Com(string programme)

@@ -16,14 +16,13 @@ namespace EtabliOutils
         // propriété à plage prend la borne maximale exposée par le pilote.
         private static void Zone(object proprietes, int id, int dimension, double resolution)
         {
-            dynamic coll = proprietes;
-            dynamic p = Trouver(coll, id);
+            dynamic p = Trouver(proprietes, id);
             if (p == null) return;
             // A positive dimension is scaled by the resolution and divided by 1000, so 8500 at
             // resolution 300 gives 2550.
             if (dimension > 0)
             {
-                Regler(coll, id, Math.Round(dimension * resolution / 1000.0));
+                Regler(proprietes, id, Math.Round(dimension * resolution / 1000.0));
                 return;
             }
             // Subtype 1 is the range case, as in Ajuster; other subtypes keep their current value.

@@ -39,14 +39,14 @@ namespace EtabliOutils
           return;
         try
         {
-          int t = (int)Entier(p.SubType);
+          int t = Entier(p.SubType);
           double min = 0.0, max = 0.0, step = 0.0;
           object[] vals = new object[0];
           if (t == PLAGE)
           {
-            min = (double)Reel(p.SubTypeMin);
-            max = (double)Reel(p.SubTypeMax);
-            step = (double)Reel(p.SubTypeStep);
+            min = Reel(p.SubTypeMin);
+            max = Reel(p.SubTypeMax);
+            step = Reel(p.SubTypeStep);
           }
           else if (t == LISTE)
           {
