@@ -65,8 +65,8 @@ namespace EtabliOutils
             // Deep enumeration also returns instances of subclasses of the class.
             options.EnumerateDeep = true;
             List<object> valeurs = new List<object>();
-            using (ManagementClass sql = new ManagementClass(portee, new ManagementPath(classe), null))
-            using (ManagementObjectCollection instances = sql.GetInstances(options))
+            using (ManagementClass classeWmi = new ManagementClass(portee, new ManagementPath(classe), null))
+            using (ManagementObjectCollection instances = classeWmi.GetInstances(options))
             {
                 foreach (ManagementBaseObject instance in instances)
                 {

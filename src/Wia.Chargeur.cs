@@ -36,12 +36,12 @@ namespace EtabliOutils
                     if (Entier(property.PropertyID) == 3096) Essayer(property, 1);
                 }
                 // WIA automation collections are 1-based, so this is the first item.
-                var collection = device.Items[1];
+                var item = device.Items[1];
                 int page = 0;
                 while (page < 500)
                 {
                     dynamic resultat;
-                    try { resultat = collection.Transfer(JPEG); }
+                    try { resultat = item.Transfer(JPEG); }
                     catch (Exception exception)
                     {
                         // A failure after at least one page ends the feed, so saved pages still

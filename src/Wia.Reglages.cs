@@ -53,18 +53,18 @@ namespace EtabliOutils {
 					// Any source other than flatbed needs the source property and, when
 					// capabilities are reported, their bit 1.
 					if (source == null || (capacites != null && (Entier(capacites.Value) & 1) == 0)) return Etat(sortie, "nofeeder");
-					int onglets = 1;
+					int alimentation = 1;
 					if (Egal(src, "duplex")) {
 						if (capacites != null && (Entier(capacites.Value) & 4) != 0) {
 							// If setting 5 later throws, the catch falls back to 1 and marks
 							// simplex.
-							onglets = 5;
+							alimentation = 5;
 						} else {
 							simplex = true;
 						}
 					}
-					try { source.Value = onglets; } catch {
-						if (onglets == 5) {
+					try { source.Value = alimentation; } catch {
+						if (alimentation == 5) {
 							simplex = true;
 							Essayer(source, 1);
 						}
@@ -76,15 +76,15 @@ namespace EtabliOutils {
 					// "bed" leaves page size alone, and errors while setting it are ignored; sizes
 					// other than a4 or letter use 2 with explicit width and height.
 					if (!Egal(papier, "bed")) {
-						dynamic grand = Trouver(device.Properties, 3097);
-						if (grand != null) {
+						dynamic formatPapier = Trouver(device.Properties, 3097);
+						if (formatPapier != null) {
 							try {
 								if (Egal(papier, "a4")) {
-									grand.Value = 0;
+									formatPapier.Value = 0;
 								} else if (Egal(papier, "letter")) {
-									grand.Value = 1;
+									formatPapier.Value = 1;
 								} else {
-									grand.Value = 2;
+									formatPapier.Value = 2;
 									Regler(device.Properties, 3098, largeur);
 									Regler(device.Properties, 3099, hauteur);
 								}
@@ -122,8 +122,8 @@ namespace EtabliOutils {
 						throw;
 					}
 					if (!Egal(image.FormatID, format)) {
-						dynamic convert = Com("WIA.ImageProcess");
-						image = Convertir(convert, image, format, extension == "jpg");
+						dynamic traitement = Com("WIA.ImageProcess");
+						image = Convertir(traitement, image, format, extension == "jpg");
 					}
 					pages++;
 					// The first page is saved as page0001.png or page0001.jpg.

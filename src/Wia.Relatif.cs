@@ -16,11 +16,11 @@ namespace EtabliOutils {
             dynamic propriete = Wia.Trouver(proprietes, id);
             // Zero percent, a missing property or SubType other than 1 leaves it unchanged.
             if (propriete == null || Wia.Entier(propriete.SubType) != PLAGE || pourcentage == 0) return;
-            double sous_type = Wia.Reel(propriete.SubTypeDefault);
+            double defaut = Wia.Reel(propriete.SubTypeDefault);
             // Default 50, max 100, +20 gives 60; min 0, -20 gives 40.
             double valeur = (pourcentage > 0
-                ? sous_type + (Wia.Reel(propriete.SubTypeMax) - sous_type) * pourcentage / 100
-                : sous_type + (sous_type - Wia.Reel(propriete.SubTypeMin)) * pourcentage / 100);
+                ? defaut + (Wia.Reel(propriete.SubTypeMax) - defaut) * pourcentage / 100
+                : defaut + (defaut - Wia.Reel(propriete.SubTypeMin)) * pourcentage / 100);
             Wia.Regler(proprietes, id, valeur);
         }
 
