@@ -5,7 +5,6 @@
 
 using System;
 using System.Collections;
-using Microsoft.CSharp.RuntimeBinder;
 
 namespace EtabliOutils
 {

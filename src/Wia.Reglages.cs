@@ -7,12 +7,7 @@
  * empty.
  */
 using System;
-using System.DirectoryServices;
 using System.IO;
-using System.Management;
-using System.Security.Principal;
-using System.Windows.Forms;
-using Microsoft.CSharp.RuntimeBinder;
 
 namespace EtabliOutils {
 	internal static partial class Wia {

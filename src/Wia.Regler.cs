@@ -1,12 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using System.Security.Principal;
-using Microsoft.Win32;
-using System.Windows.Forms;
-using System.Management;
-using System.DirectoryServices;
-
 #if FR
 /// <summary>Gestion graphique de l'étabübli-outils</summary>
 #else

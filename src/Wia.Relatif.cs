@@ -2,11 +2,6 @@
  * Moves one property from its default toward its maximum or minimum by a signed percentage, then
  * passes the result to Regler.
  */
-using System.Management;
-using System.Windows.Forms;
-
-
-
 namespace EtabliOutils {
     static partial class Wia
     {
